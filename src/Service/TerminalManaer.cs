@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using CommonUtils.Common;
 using Scheduler.Model;
 using System.Net;
-using DataBridge.Interface;
 using System.Windows.Forms;
 using System.Collections.Concurrent;
 using DataBridge;

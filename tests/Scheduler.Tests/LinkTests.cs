@@ -1,0 +1,55 @@
+using System.Collections.Generic;
+using Scheduler.Service;
+using Xunit;
+
+namespace Scheduler.Tests
+{
+    public class LinkTests
+    {
+        [Fact]
+        public void ConnectingTerminalIsToldItsIdListedAndDroppedWhenClosed()
+        {
+            TestTerminal terminal = new TestTerminal();
+            Assert.NotNull(terminal.Id);
+            Assert.NotNull(TerminalManaer.Instance.GetTerminalItem(terminal.Id));
+
+            terminal.Dispose();
+            Assert.True(TestServer.WaitUntil(() => TerminalManaer.Instance.GetTerminalItem(terminal.Id) == null));
+        }
+
+        [Fact]
+        public void MessageLargerThanOnePackageArrivesWhole()
+        {
+            string big = new string('x', 20000);
+            Dictionary<string, object> got = null;
+            System.Action<string, Dictionary<string, object>, string> handler = (fun, data, id) =>
+            {
+                if (fun == "任务作废")
+                    got = data;
+            };
+            using (TestTerminal terminal = new TestTerminal())
+            {
+                STcpManager.Instance.OnTCPDataReceived += handler;
+                terminal.Client.Send("任务作废", new Dictionary<string, object> { { "big", big } });
+                Assert.True(TestServer.WaitUntil(() => got != null));
+                STcpManager.Instance.OnTCPDataReceived -= handler;
+            }
+            Assert.Equal(big, got["big"]);
+        }
+
+        [Fact]
+        public void RunSpyAndStopSpyReachTheTerminal()
+        {
+            using (TestTerminal terminal = new TestTerminal())
+            {
+                TerminalManaer.Instance.RunSpy(terminal.Id, "spyA");
+                Dictionary<string, object> run = terminal.Wait("启动采集器");
+                Assert.Equal(terminal.Id, run["iTerminal"]);
+                Assert.Equal("spyA", run["spyKey"]);
+
+                TerminalManaer.Instance.StopSpy(terminal.Id, "spyA");
+                Assert.Equal("spyA", terminal.Wait("停止采集器")["spyKey"]);
+            }
+        }
+    }
+}
