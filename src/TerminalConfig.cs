@@ -6,6 +6,7 @@ using System.IO;
 using System.Windows.Forms;
 using System.Linq;
 using Scheduler.Interface;
+using Scheduler.Service;
 
 namespace Scheduler
 {
@@ -19,26 +20,22 @@ namespace Scheduler
         string filePath2 = Application.StartupPath + "\\TerminalNameConfig.json";
         string filePath3 = Application.StartupPath + "\\TerminalConfigValue.json";        
         /// <summary>
-        /// Creates any missing file empty so later reads find a file; an empty file may still
-        /// deserialize to null, and most methods below call Count() on the result without a null
-        /// check.
+        /// Creates any missing file holding an empty JSON list, so later reads find a list and the
+        /// methods below can call Count() on it.
         /// </summary>
         public TerminalConfig()
         {
             if (!File.Exists(filePath1))
             {
-                FileStream fs = File.Create(filePath1);
-                fs.Close();
+                File.WriteAllText(filePath1, "[]");
             }            
             if (!File.Exists(filePath2))
             {
-                FileStream fs = File.Create(filePath2);
-                fs.Close();
+                File.WriteAllText(filePath2, "[]");
             }
             if (!File.Exists(filePath3))
             {
-                FileStream fs = File.Create(filePath3);
-                fs.Close();
+                File.WriteAllText(filePath3, "[]");
             }
 
         }
@@ -168,8 +165,7 @@ namespace Scheduler
                 List<TerminalTypeConfig> allItems = JsonUtils.FromJSON<List<TerminalTypeConfig>>(GetTerminalConfigTxt(filePath1));
                 if (allItems.Count() > 0)
                 {
-                    // One placeholder is shared across blocks, but the loop stops after the first
-                    // matching type, so it is used once.
+                    // One placeholder is shared across blocks.
                     TerminalConfigValue existItem = new TerminalConfigValue();
                     List<TerminalTypeConfig> alldata = new List<TerminalTypeConfig>();
                     foreach (var item in allItems)
@@ -195,12 +191,10 @@ namespace Scheduler
                                     CList = item.CList
                                 });
                             }
-                            // This break ends the outer loop, so every block after the matching
-                            // type is left out of alldata and is no longer in the file when it is
-                            // written.
-                            break;
+                            // The blocks after the matching type are still copied below.
+                            continue;
                         }
-                        // Reached only for blocks before the match, which are copied unchanged.
+                        // Blocks of other types are copied unchanged.
                         alldata.Add(item);
                     }
                     File.WriteAllText(filePath1, JsonUtils.ToJSON(alldata));
@@ -250,9 +244,9 @@ namespace Scheduler
                                     CList = item.CList
                                 });
                             }
-                            // As in the type version, blocks after the matching number are not
+                            // As in the type version, blocks after the matching number are still
                             // copied into alldata before the write.
-                            break;
+                            continue;
                         }
                         alldata.Add(item);
                     }
@@ -408,12 +402,23 @@ namespace Scheduler
         }
         #endregion
 
+        /// <summary>
+        /// 终端请求配置时回复Read的结果
+        /// </summary>
         public void Register()
         {
+            STcpManager.Instance.OnTCPDataReceived += OnTCPDataReceived;
         }
 
         public void Unregister()
         {
+            STcpManager.Instance.OnTCPDataReceived -= OnTCPDataReceived;
+        }
+
+        void OnTCPDataReceived(string fun, Dictionary<string, object> data, string Id)
+        {
+            if (fun == "请求终端配置")
+                STcpManager.Instance.Send(fun, new Dictionary<string, object> { { "result", Read(data["cType"] as string, Convert.ToInt32(data["cIndex"])) } }, Id);
         }
 
         #region dataManager中使用
