@@ -117,9 +117,8 @@ namespace Scheduler.Service
                             int count = await GetTaskTotalAsync(collectid);
                             if (count > 0)  //如果队列里有任务
                             {
-                                // The job sent holds an empty jzh; the job itself is not taken
-                                // from the queue here, only the count is checked.
-                                MQParam data = new MQParam { jzh = "" };
+                                // The job sent is the first one taken from this queue.
+                                MQParam data = await GetTask(collectid);
 
                                 TerminalManaer.Instance.SendTask(terminal.Id, collectid, JsonUtils.ToJSON(data));
                                 Console.WriteLine("启动终端{0}的采集器成功{1}",terminal.Id,data.patientId);
