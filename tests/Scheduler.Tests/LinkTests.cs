@@ -1,4 +1,7 @@
+using System;
 using System.Collections.Generic;
+using System.Reflection;
+using Scheduler.Model;
 using Scheduler.Service;
 using Xunit;
 
@@ -18,11 +21,29 @@ namespace Scheduler.Tests
         }
 
         [Fact]
+        public void TerminalWithoutHeartbeatFor120SecondsIsDisconnected()
+        {
+            using (TestTerminal terminal = new TestTerminal())
+            {
+                var terminalsHb = (List<TerminalTcpItem>)typeof(STcpManager).GetField("TerminalsHb", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(STcpManager.Instance);
+                // Set again while listed, since the terminal's first heartbeat may be handled later.
+                Assert.True(TestServer.WaitUntil(() =>
+                {
+                    TerminalTcpItem item = terminalsHb.Find(t => t.Id == terminal.Id);
+                    if (item != null)
+                        item.LastHb = DateTime.Now.AddSeconds(-121);
+                    return TerminalManaer.Instance.GetTerminalItem(terminal.Id) == null;
+                }));
+                Assert.DoesNotContain(terminalsHb, t => t.Id == terminal.Id);
+            }
+        }
+
+        [Fact]
         public void MessageLargerThanOnePackageArrivesWhole()
         {
             string big = new string('x', 20000);
             Dictionary<string, object> got = null;
-            System.Action<string, Dictionary<string, object>, string> handler = (fun, data, id) =>
+            Action<string, Dictionary<string, object>, string> handler = (fun, data, id) =>
             {
                 if (fun == "任务作废")
                     got = data;
