@@ -191,7 +191,7 @@ namespace Scheduler
                                     CList = item.CList
                                 });
                             }
-                            // The blocks after the matching type are still copied below.
+                            // The loop goes on, so the blocks after the matching type are copied too.
                             continue;
                         }
                         // Blocks of other types are copied unchanged.
