@@ -119,7 +119,7 @@ namespace Scheduler.Service
         {
             if (!Directory.Exists(PackDir(cType)))
                 return null;
-            return Zip(PackInfo(cType).files.Keys.ToDictionary(name => name, name => Path.Combine(PackDir(cType), name)));
+            return Zip(Directory.GetFiles(PackDir(cType)).ToDictionary(file => Path.GetFileName(file), file => file));
         }
 
         /// <returns>各装备包中缺少或MD5不同的文件的zip，名称为"cType/文件名"</returns>
