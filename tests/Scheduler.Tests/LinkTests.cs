@@ -17,7 +17,8 @@ namespace Scheduler.Tests
             Assert.NotNull(TerminalManaer.Instance.GetTerminalItem(terminal.Id));
 
             terminal.Dispose();
-            Assert.True(TestServer.WaitUntil(() => TerminalManaer.Instance.GetTerminalItem(terminal.Id) == null));
+            Assert.True(terminal.Dropped);
+            Assert.Null(TerminalManaer.Instance.GetTerminalItem(terminal.Id));
         }
 
         [Fact]
@@ -29,11 +30,12 @@ namespace Scheduler.Tests
                 // Set again while listed, since the terminal's first heartbeat may be handled later.
                 Assert.True(TestServer.WaitUntil(() =>
                 {
-                    TerminalTcpItem item = terminalsHb.Find(t => t.Id == terminal.Id);
+                    TerminalTcpItem item = terminalsHb.Find(t => t?.Id == terminal.Id);
                     if (item != null)
                         item.LastHb = DateTime.Now.AddSeconds(-121);
-                    return TerminalManaer.Instance.GetTerminalItem(terminal.Id) == null;
+                    return terminal.Dropped;
                 }));
+                Assert.Null(TerminalManaer.Instance.GetTerminalItem(terminal.Id));
                 Assert.DoesNotContain(terminalsHb, t => t.Id == terminal.Id);
             }
         }

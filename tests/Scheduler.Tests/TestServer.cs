@@ -6,6 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using CommonUtils.Managers;
 using Newtonsoft.Json.Linq;
+using Scheduler.Service;
 using TaskApi;
 using Terminal;
 using Xunit;
@@ -53,6 +54,8 @@ namespace Scheduler.Tests
     {
         public TerminalClient Client;
         public readonly string Id;
+        /// <summary>Set once the scheduler has dropped this terminal, after TerminalManaer has unlisted it.</summary>
+        public volatile bool Dropped;
         readonly BlockingCollection<KeyValuePair<string, Dictionary<string, object>>> received =
             new BlockingCollection<KeyValuePair<string, Dictionary<string, object>>>();
 
@@ -73,6 +76,7 @@ namespace Scheduler.Tests
                 }
             });
             Id = (string)Wait("答复终端号")["iTerminal"];
+            STcpManager.Instance.OnDisConnected += id => Dropped |= id == Id;
         }
 
         /// <summary>
@@ -91,6 +95,8 @@ namespace Scheduler.Tests
         public void Dispose()
         {
             Client.Close();
+            // Waits, so that no later test runs while the scheduler is still unlisting this terminal.
+            TestServer.WaitUntil(() => Dropped);
         }
     }
 }
