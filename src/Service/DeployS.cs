@@ -138,8 +138,9 @@ namespace Scheduler.Service
 
         public List<string> GetDelte(DeployPackInfo filesInfo)
         {
-            Dictionary<string, string> files = Directory.Exists(PackDir(filesInfo.cType)) ? PackInfo(filesInfo.cType).files : new Dictionary<string, string>();
-            return filesInfo.files.Keys.Where(name => !files.ContainsKey(name)).ToList();
+            string dir = PackDir(filesInfo.cType);
+            List<string> names = Directory.Exists(dir) ? Directory.GetFiles(dir).Select(Path.GetFileName).ToList() : new List<string>();
+            return filesInfo.files.Keys.Where(name => !names.Contains(name)).ToList();
         }
 
         /// <summary>
