@@ -89,6 +89,8 @@ namespace Scheduler.Service
         /// <param name="item"></param>
         private void Disconnect(TerminalTcpItem item)
         {
+            if (item == null)  //已被心跳超时移除
+                return;
             tcp.UnConnect(item.Ip);
             TerminalsHb.Remove(item);
             OnDisConnected?.Invoke(item.Id);

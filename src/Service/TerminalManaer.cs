@@ -31,8 +31,7 @@ namespace Scheduler.Service
                 Console.WriteLine("添加终端ip成功{0},{1}", id, ip);
                 Terminals.Add(new TerminalItem(id, ip));
             };
-            // FindIndex returns -1 for an unknown id, and RemoveAt(-1) then throws.
-            STcpManager.Instance.OnDisConnected += (string id) => Terminals.RemoveAt(Terminals.FindIndex(t => t.Id == id));
+            STcpManager.Instance.OnDisConnected += (string id) => Terminals.RemoveAll(t => t.Id == id);
         }
 
         /// <summary>

@@ -19,6 +19,8 @@ namespace Scheduler.Tests
             terminal.Dispose();
             Assert.True(terminal.Dropped);
             Assert.Null(TerminalManaer.Instance.GetTerminalItem(terminal.Id));
+            // A repeated disconnect of a terminal no longer listed is passed over.
+            STcpManager.Instance.OnDisConnected(terminal.Id);
         }
 
         [Fact]
