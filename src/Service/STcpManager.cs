@@ -145,6 +145,7 @@ namespace Scheduler.Service
         {
             while (!isExit)
             {
+                lock (RebuildDatas)
                 foreach (var rebuild in RebuildDatas.ToList())
                     if (rebuild.LastUpdate + TimeSpan.FromSeconds(REBUILD_TIMEDOUT_SEC) < DateTime.Now)
                     {
@@ -165,6 +166,7 @@ namespace Scheduler.Service
             while (!isExit)
                 try
                 {
+                    lock (RebuildDatas)
                     if (noProcessDPs.TryDequeue(out dp))
                     {
                         if (dp.TotalPackage < 1)
@@ -173,7 +175,7 @@ namespace Scheduler.Service
                             continue;
                         }
 
-                        RebuildData rebuild = RebuildDatas.Find(i => i.FuncIndex == dp.FuncIndex && i.Sn == dp.Sn && i.TotalPackage == dp.TotalPackage);
+                        RebuildData rebuild = RebuildDatas.Find(i => i.FuncIndex == dp.FuncIndex && i.Sn == dp.Sn && i.TotalPackage == dp.TotalPackage && i.Dps[0].RemoteIP == dp.RemoteIP);
                         if (rebuild == null)
                         {
                             rebuild = new RebuildData(dp.FuncIndex, dp.Sn, dp.TotalPackage);

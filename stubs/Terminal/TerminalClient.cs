@@ -33,7 +33,7 @@ namespace Terminal
             Send(InterfaceAnalysis.BuildDataPacks(name, data));
         }
 
-        void Send(List<DataPack> dps)
+        public void Send(List<DataPack> dps)
         {
             lock (client)
                 foreach (DataPack dp in dps)

@@ -1,6 +1,11 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
+using System.Threading;
+using DataBridge;
+using DataBridge.TcpProtocol.Models;
 using Scheduler.Model;
 using Scheduler.Service;
 using Xunit;
@@ -46,20 +51,34 @@ namespace Scheduler.Tests
         public void MessageLargerThanOnePackageArrivesWhole()
         {
             string big = new string('x', 20000);
-            Dictionary<string, object> got = null;
+            ConcurrentQueue<object> got = new ConcurrentQueue<object>();
             Action<string, Dictionary<string, object>, string> handler = (fun, data, id) =>
             {
                 if (fun == "任务作废")
-                    got = data;
+                    got.Enqueue(data["big"]);
             };
             using (TestTerminal terminal = new TestTerminal())
+            using (TestTerminal other = new TestTerminal())
             {
                 STcpManager.Instance.OnTCPDataReceived += handler;
                 terminal.Client.Send("任务作废", new Dictionary<string, object> { { "big", big } });
-                Assert.True(TestServer.WaitUntil(() => got != null));
+                Assert.True(TestServer.WaitUntil(() => got.Count == 1));
+
+                // Two terminals count their serials alike, so their parts can arrive interleaved under one serial.
+                List<DataPack> mine = InterfaceAnalysis.BuildDataPacks("任务作废", new Dictionary<string, object> { { "big", new string('a', 5000) } });
+                List<DataPack> others = InterfaceAnalysis.BuildDataPacks("任务作废", new Dictionary<string, object> { { "big", new string('b', 5000) } });
+                others.ForEach(dp => dp.Sn = mine[0].Sn);
+                for (int i = 0; i < mine.Count; i++)
+                {
+                    terminal.Client.Send(mine.GetRange(i, 1));
+                    Thread.Sleep(200);
+                    other.Client.Send(others.GetRange(i, 1));
+                    Thread.Sleep(200);
+                }
+                Assert.True(TestServer.WaitUntil(() => got.Count == 3));
                 STcpManager.Instance.OnTCPDataReceived -= handler;
             }
-            Assert.Equal(big, got["big"]);
+            Assert.Equal(new[] { new string('a', 5000), new string('b', 5000), big }, got.Cast<string>().OrderBy(s => s));
         }
 
         [Fact]
