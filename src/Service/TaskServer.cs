@@ -19,7 +19,7 @@ namespace Scheduler.Service
     class TaskServer
     {
         /// <summary>
-        /// The Lists below are changed from TCP callbacks and from the Run loop without locking.
+        /// The Lists below are changed from TCP callbacks and from the Run loop, each under a lock on itself.
         /// </summary>
         Dictionary<string, ConcurrentQueue<string>> TaskQueue;
         List<TerminalItem> IdleTerminals;
@@ -60,6 +60,7 @@ namespace Scheduler.Service
                         tItem.RecentTaskType = data["recentCollected"] as string;
                         // Compares references, so a machine is only added again if TerminalManaer
                         // returns a different object for it.
+                        lock (IdleTerminals)
                         if (IdleTerminals.Where(a => a == tItem).ToList().Count() == 0)
                             IdleTerminals.Add(tItem);
                     }
@@ -71,6 +72,7 @@ namespace Scheduler.Service
             }
             // Any of these three reports frees the machine; it is put back into the idle list only
             // by its next idle report.
+            lock (BusyTerminals)
             if (fun == "任务失败" || fun == "上报任务完成" || fun == "任务作废")
             {
                 var removeIndex = BusyTerminals.FindIndex(i => i.Id == Id);
@@ -91,6 +93,7 @@ namespace Scheduler.Service
                     List<TerminalItem> ForEachIdleTerminals = new List<TerminalItem>();
                     // Loops over a copy, because TCP callbacks can add to IdleTerminals during the
                     // awaits below.
+                    lock (IdleTerminals)
                     ForEachIdleTerminals.AddRange(IdleTerminals);
                     List<TerminalItem> afterDels = new List<TerminalItem>();
 
@@ -123,11 +126,13 @@ namespace Scheduler.Service
                                 TerminalManaer.Instance.SendTask(terminal.Id, collectid, JsonUtils.ToJSON(data));
                                 Console.WriteLine("启动终端{0}的采集器成功{1}",terminal.Id,data.patientId);
                                 afterDels.Add(terminal);
+                                lock (BusyTerminals)
                                 BusyTerminals.Add(terminal);
                                 break;
                             }
                         }
                     }
+                    lock (IdleTerminals)
                     foreach (TerminalItem terminal in afterDels)
                     {
                         IdleTerminals.Remove(terminal);
