@@ -203,6 +203,7 @@ namespace Scheduler.Service
 
         public void Start()
         {
+            isExit = false;
             Task.Run(tcp.CreateServer);
             Task.Run(RequestProcessAsync);
             Task.Run(HeratBeatProcess);
@@ -212,6 +213,7 @@ namespace Scheduler.Service
 
         public void Close()
         {
+            isExit = true;
             tcp.Close();
         }
 
