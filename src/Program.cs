@@ -24,7 +24,7 @@ namespace Scheduler
         /// </summary>
         internal static void Start()
         {
-            TerminalManaer.Instance.Register();
+            TerminalManager.Instance.Register();
             new TerminalConfig().Register();
             _ = DeployS.Instance;
             TaskServer.Instance.Run();

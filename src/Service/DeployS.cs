@@ -148,7 +148,7 @@ namespace Scheduler.Service
         /// </summary>
         public List<string> GetTerminalDeployTypes(string id)
         {
-            TerminalItem tItem = TerminalManaer.Instance.GetTerminalItem(id);
+            TerminalItem tItem = TerminalManager.Instance.GetTerminalItem(id);
             return tItem == null ? new List<string>() : tItem.DeployedTypes;
         }
     }

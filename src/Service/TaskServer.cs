@@ -52,13 +52,13 @@ namespace Scheduler.Service
                 // failed or voided.
                 if (BusyTerminals.FindIndex(i => i.Id == Id) < 0)  //如果在busy终端里就不处理
                 {
-                    TerminalItem tItem = TerminalManaer.Instance.GetTerminalItem(Id);
+                    TerminalItem tItem = TerminalManager.Instance.GetTerminalItem(Id);
                     if (tItem != null)  //加入到空闲设备列表，任务发布线程里扫描发送
                     {
                         // Remembers the last job type so Run tries that queue first next time. A
                         // missing key throws, and a value that is not a string becomes null.
                         tItem.RecentTaskType = data["recentCollected"] as string;
-                        // Compares references, so a machine is only added again if TerminalManaer
+                        // Compares references, so a machine is only added again if TerminalManager
                         // returns a different object for it.
                         lock (IdleTerminals)
                         if (IdleTerminals.Where(a => a == tItem).ToList().Count() == 0)
@@ -123,7 +123,7 @@ namespace Scheduler.Service
                                 // The job sent is the first one taken from this queue.
                                 MQParam data = await GetTask(collectid);
 
-                                TerminalManaer.Instance.SendTask(terminal.Id, collectid, JsonUtils.ToJSON(data));
+                                TerminalManager.Instance.SendTask(terminal.Id, collectid, JsonUtils.ToJSON(data));
                                 Console.WriteLine("启动终端{0}的采集器成功{1}",terminal.Id,data.patientId);
                                 afterDels.Add(terminal);
                                 lock (BusyTerminals)

@@ -19,11 +19,11 @@ namespace Scheduler.Tests
         {
             TestTerminal terminal = new TestTerminal();
             Assert.NotNull(terminal.Id);
-            Assert.NotNull(TerminalManaer.Instance.GetTerminalItem(terminal.Id));
+            Assert.NotNull(TerminalManager.Instance.GetTerminalItem(terminal.Id));
 
             terminal.Dispose();
             Assert.True(terminal.Dropped);
-            Assert.Null(TerminalManaer.Instance.GetTerminalItem(terminal.Id));
+            Assert.Null(TerminalManager.Instance.GetTerminalItem(terminal.Id));
             // A repeated disconnect of a terminal no longer listed is passed over.
             STcpManager.Instance.OnDisConnected(terminal.Id);
         }
@@ -42,7 +42,7 @@ namespace Scheduler.Tests
                         item.LastHb = DateTime.Now.AddSeconds(-121);
                     return terminal.Dropped;
                 }));
-                Assert.Null(TerminalManaer.Instance.GetTerminalItem(terminal.Id));
+                Assert.Null(TerminalManager.Instance.GetTerminalItem(terminal.Id));
                 Assert.DoesNotContain(terminalsHb, t => t.Id == terminal.Id);
             }
         }
@@ -86,12 +86,12 @@ namespace Scheduler.Tests
         {
             using (TestTerminal terminal = new TestTerminal())
             {
-                TerminalManaer.Instance.RunSpy(terminal.Id, "spyA");
+                TerminalManager.Instance.RunSpy(terminal.Id, "spyA");
                 Dictionary<string, object> run = terminal.Wait("启动采集器");
                 Assert.Equal(terminal.Id, run["iTerminal"]);
                 Assert.Equal("spyA", run["spyKey"]);
 
-                TerminalManaer.Instance.StopSpy(terminal.Id, "spyA");
+                TerminalManager.Instance.StopSpy(terminal.Id, "spyA");
                 Assert.Equal("spyA", terminal.Wait("停止采集器")["spyKey"]);
             }
         }

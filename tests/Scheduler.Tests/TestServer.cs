@@ -54,7 +54,7 @@ namespace Scheduler.Tests
     {
         public TerminalClient Client;
         public readonly string Id;
-        /// <summary>Set once the scheduler has dropped this terminal, after TerminalManaer has unlisted it.</summary>
+        /// <summary>Set once the scheduler has dropped this terminal, after TerminalManager has unlisted it.</summary>
         public volatile bool Dropped;
         readonly BlockingCollection<KeyValuePair<string, Dictionary<string, object>>> received =
             new BlockingCollection<KeyValuePair<string, Dictionary<string, object>>>();

@@ -10,21 +10,21 @@ using DataBridge.TcpProtocol.Models;
 
 namespace Scheduler.Service
 {
-    public class TerminalManaer
+    public class TerminalManager
     {
-        private static TerminalManaer instance;
+        private static TerminalManager instance;
 
-        public static TerminalManaer Instance
+        public static TerminalManager Instance
         {
             get
             {
                 if (instance == null)
-                    instance = new TerminalManaer();
+                    instance = new TerminalManager();
                 return instance;
             }
         }
 
-        private TerminalManaer()
+        private TerminalManager()
         {
             STcpManager.Instance.OnConnected += (string id, IPEndPoint ip) => 
             {
