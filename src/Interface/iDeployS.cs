@@ -45,6 +45,6 @@ namespace Scheduler.Interface
         /// </summary>
         /// <param name="filesInfo">本地包信息</param>
         /// <returns>需要删除的包</returns>
-        List<string> GetDelte(DeployPackInfo filesInfo);
+        List<string> GetDelete(DeployPackInfo filesInfo);
     }
 }

@@ -56,7 +56,7 @@ namespace Scheduler.Service
                     AddDeployedType(Id, info.cType);
             }
             else if (fun == "返回当前远程终端对装备包是否做删除操作")
-                result = GetDelte(JsonUtils.FromJSON<DeployPackInfo>(JsonUtils.ToJSON(data["filesInfo"])));
+                result = GetDelete(JsonUtils.FromJSON<DeployPackInfo>(JsonUtils.ToJSON(data["filesInfo"])));
             else
                 return;
             STcpManager.Instance.Send(fun, new Dictionary<string, object> { { "result", result } }, Id);
@@ -136,7 +136,7 @@ namespace Scheduler.Service
             return Zip(entries);
         }
 
-        public List<string> GetDelte(DeployPackInfo filesInfo)
+        public List<string> GetDelete(DeployPackInfo filesInfo)
         {
             string dir = PackDir(filesInfo.cType);
             List<string> names = Directory.Exists(dir) ? Directory.GetFiles(dir).Select(Path.GetFileName).ToList() : new List<string>();

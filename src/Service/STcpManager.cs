@@ -107,7 +107,7 @@ namespace Scheduler.Service
                 try
                 {
                     if (dataPacks.TryDequeue(out dp))
-                        DataPackrocess(dp);
+                        DataPackProcess(dp);
 
                     await Task.Delay(100);
                 }
@@ -121,7 +121,7 @@ namespace Scheduler.Service
         /// 处理心跳的异步轮询
         /// </summary>
         /// <returns></returns>
-        async Task HeratBeatProcess()
+        async Task HeartBeatProcess()
         {
             while (!isExit)
             {
@@ -206,7 +206,7 @@ namespace Scheduler.Service
             isExit = false;
             Task.Run(tcp.CreateServer);
             Task.Run(RequestProcessAsync);
-            Task.Run(HeratBeatProcess);
+            Task.Run(HeartBeatProcess);
             Task.Run(CacheCleaner);
             Task.Run(DataPackReceived);
         }
@@ -259,7 +259,7 @@ namespace Scheduler.Service
         /// 处理数据
         /// </summary>
         /// <param name="dp"></param>
-        async void DataPackrocess(DataPack dp)
+        async void DataPackProcess(DataPack dp)
         {
             try
             {

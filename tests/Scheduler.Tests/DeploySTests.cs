@@ -55,13 +55,13 @@ namespace Scheduler.Tests
         }
 
         [Fact]
-        public void GetDelteNamesTheFilesThePackNoLongerHas()
+        public void GetDeleteNamesTheFilesThePackNoLongerHas()
         {
             DeployPackInfo held = new DeployPackInfo { cType = type, files = { { "a.txt", HELLO_MD5 }, { "gone.txt", HELLO_MD5 } } };
-            Assert.Equal(new[] { "gone.txt" }, deploy.GetDelte(held));
+            Assert.Equal(new[] { "gone.txt" }, deploy.GetDelete(held));
 
             held.cType = "no" + type;
-            Assert.Equal(new[] { "a.txt", "gone.txt" }, deploy.GetDelte(held));
+            Assert.Equal(new[] { "a.txt", "gone.txt" }, deploy.GetDelete(held));
         }
 
         [Fact]
