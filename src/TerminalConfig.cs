@@ -14,28 +14,28 @@ namespace Scheduler
     {
         /// <summary>
         /// Settings are kept in three JSON files beside the executable: per machine type in this
-        /// one, per machine number in filePath2, shared settings in filePath3.
+        /// one, per machine number in nameConfigPath, shared settings in commonConfigPath.
         /// </summary>
-        string filePath1 = Application.StartupPath + "\\TerminalTypeConfig.json";
-        string filePath2 = Application.StartupPath + "\\TerminalNameConfig.json";
-        string filePath3 = Application.StartupPath + "\\TerminalConfigValue.json";        
+        string typeConfigPath = Application.StartupPath + "\\TerminalTypeConfig.json";
+        string nameConfigPath = Application.StartupPath + "\\TerminalNameConfig.json";
+        string commonConfigPath = Application.StartupPath + "\\TerminalConfigValue.json";        
         /// <summary>
         /// Creates any missing file holding an empty JSON list, so later reads find a list and the
         /// methods below can call Count() on it.
         /// </summary>
         public TerminalConfig()
         {
-            if (!File.Exists(filePath1))
+            if (!File.Exists(typeConfigPath))
             {
-                File.WriteAllText(filePath1, "[]");
+                File.WriteAllText(typeConfigPath, "[]");
             }            
-            if (!File.Exists(filePath2))
+            if (!File.Exists(nameConfigPath))
             {
-                File.WriteAllText(filePath2, "[]");
+                File.WriteAllText(nameConfigPath, "[]");
             }
-            if (!File.Exists(filePath3))
+            if (!File.Exists(commonConfigPath))
             {
-                File.WriteAllText(filePath3, "[]");
+                File.WriteAllText(commonConfigPath, "[]");
             }
 
         }
@@ -74,7 +74,7 @@ namespace Scheduler
                 // Read returns machine-type settings first, then per-number settings, then shared
                 // ones, all in one list; duplicate names are kept, so a caller that wants one
                 // layer to win must pick by position.
-                List<TerminalTypeConfig> alltTypeItems = JsonUtils.FromJSON<List<TerminalTypeConfig>>(GetTerminalConfigTxt(filePath1));
+                List<TerminalTypeConfig> alltTypeItems = JsonUtils.FromJSON<List<TerminalTypeConfig>>(GetTerminalConfigTxt(typeConfigPath));
                 if (alltTypeItems.Count() > 0)
                 {
                     foreach (var item in alltTypeItems)
@@ -89,7 +89,7 @@ namespace Scheduler
                     }
                 }
 
-                List<TerminalNameConfig> alltNameItems = JsonUtils.FromJSON<List<TerminalNameConfig>>(GetTerminalConfigTxt(filePath2));
+                List<TerminalNameConfig> alltNameItems = JsonUtils.FromJSON<List<TerminalNameConfig>>(GetTerminalConfigTxt(nameConfigPath));
                 if (alltNameItems.Count() > 0)
                 {
                     foreach (var item in alltNameItems)
@@ -105,7 +105,7 @@ namespace Scheduler
 
                 // Shared settings are appended after the specific layers, so for a name in several
                 // layers the shared value comes last.
-                List<TerminalConfigValue> allItems = JsonUtils.FromJSON<List<TerminalConfigValue>>(GetTerminalConfigTxt(filePath3));
+                List<TerminalConfigValue> allItems = JsonUtils.FromJSON<List<TerminalConfigValue>>(GetTerminalConfigTxt(commonConfigPath));
                 if (allItems.Count() > 0)
                     tItems.AddRange(allItems);
             }
@@ -126,7 +126,7 @@ namespace Scheduler
         {
             try
             {
-                List<TerminalConfigValue> allItems = JsonUtils.FromJSON<List<TerminalConfigValue>>(GetTerminalConfigTxt(filePath3));
+                List<TerminalConfigValue> allItems = JsonUtils.FromJSON<List<TerminalConfigValue>>(GetTerminalConfigTxt(commonConfigPath));
 
                 // When no name matches, existItem stays a fresh instance that is not in the list,
                 // so Remove finds nothing and the file is rewritten unchanged.
@@ -144,7 +144,7 @@ namespace Scheduler
                 }
                 // Only the first item with this name is removed; duplicates remain.
                 allItems.Remove(existItem);
-                File.WriteAllText(filePath3, JsonUtils.ToJSON(allItems));
+                File.WriteAllText(commonConfigPath, JsonUtils.ToJSON(allItems));
             }
             catch (Exception e)
             {
@@ -162,7 +162,7 @@ namespace Scheduler
         {
             try
             {
-                List<TerminalTypeConfig> allItems = JsonUtils.FromJSON<List<TerminalTypeConfig>>(GetTerminalConfigTxt(filePath1));
+                List<TerminalTypeConfig> allItems = JsonUtils.FromJSON<List<TerminalTypeConfig>>(GetTerminalConfigTxt(typeConfigPath));
                 if (allItems.Count() > 0)
                 {
                     // One placeholder is shared across blocks.
@@ -197,7 +197,7 @@ namespace Scheduler
                         // Blocks of other types are copied unchanged.
                         alldata.Add(item);
                     }
-                    File.WriteAllText(filePath1, JsonUtils.ToJSON(alldata));
+                    File.WriteAllText(typeConfigPath, JsonUtils.ToJSON(alldata));
                 }
             }
             catch (Exception e)
@@ -216,7 +216,7 @@ namespace Scheduler
         {
             try
             {
-                List<TerminalNameConfig> allItems = JsonUtils.FromJSON<List<TerminalNameConfig>>(GetTerminalConfigTxt(filePath2));
+                List<TerminalNameConfig> allItems = JsonUtils.FromJSON<List<TerminalNameConfig>>(GetTerminalConfigTxt(nameConfigPath));
                 // With an empty or missing list nothing is written and the call does nothing.
                 if (allItems.Count() > 0)
                 {
@@ -250,7 +250,7 @@ namespace Scheduler
                         }
                         alldata.Add(item);
                     }
-                    File.WriteAllText(filePath2, JsonUtils.ToJSON(alldata));
+                    File.WriteAllText(nameConfigPath, JsonUtils.ToJSON(alldata));
                 }
             }
             catch (Exception e)
@@ -287,7 +287,7 @@ namespace Scheduler
             {
                 // Set only changes existing entries: an unknown name, type or number adds nothing,
                 // and the file is rewritten unchanged.
-                List<TerminalConfigValue> allItems = JsonUtils.FromJSON<List<TerminalConfigValue>>(GetTerminalConfigTxt(filePath3));
+                List<TerminalConfigValue> allItems = JsonUtils.FromJSON<List<TerminalConfigValue>>(GetTerminalConfigTxt(commonConfigPath));
 
                 // When the list is empty nothing is written, so a first setting cannot be created
                 // through Set.
@@ -301,7 +301,7 @@ namespace Scheduler
                             break;
                         }
                     }
-                    File.WriteAllText(filePath3, JsonUtils.ToJSON(allItems));
+                    File.WriteAllText(commonConfigPath, JsonUtils.ToJSON(allItems));
                 }
             }
             catch (Exception e)
@@ -321,7 +321,7 @@ namespace Scheduler
         {
             try
             {
-                List<TerminalTypeConfig> allItems = JsonUtils.FromJSON<List<TerminalTypeConfig>>(GetTerminalConfigTxt(filePath1));
+                List<TerminalTypeConfig> allItems = JsonUtils.FromJSON<List<TerminalTypeConfig>>(GetTerminalConfigTxt(typeConfigPath));
                 if (allItems.Count() > 0)
                 {
                     foreach (var item in allItems)
@@ -341,7 +341,7 @@ namespace Scheduler
                     }
                     // The whole list is written back, so blocks before and after the match are
                     // kept.
-                    File.WriteAllText(filePath1, JsonUtils.ToJSON(allItems));
+                    File.WriteAllText(typeConfigPath, JsonUtils.ToJSON(allItems));
                 }
             }
             catch (Exception e)
@@ -361,7 +361,7 @@ namespace Scheduler
         {
             try
             {
-                List<TerminalNameConfig> allItems = JsonUtils.FromJSON<List<TerminalNameConfig>>(GetTerminalConfigTxt(filePath2));
+                List<TerminalNameConfig> allItems = JsonUtils.FromJSON<List<TerminalNameConfig>>(GetTerminalConfigTxt(nameConfigPath));
                 if (allItems.Count() > 0)
                 {
                     foreach (var item in allItems)
@@ -379,7 +379,7 @@ namespace Scheduler
                             break;
                         }
                     }
-                    File.WriteAllText(filePath2, JsonUtils.ToJSON(allItems));
+                    File.WriteAllText(nameConfigPath, JsonUtils.ToJSON(allItems));
                 }
             }
             catch (Exception e)
@@ -431,7 +431,7 @@ namespace Scheduler
             List<ConfigModel> configModels = new List<ConfigModel>();
             try
             {
-                List<TerminalTypeConfig> TypeItems = JsonUtils.FromJSON<List<TerminalTypeConfig>>(GetTerminalConfigTxt(filePath1));
+                List<TerminalTypeConfig> TypeItems = JsonUtils.FromJSON<List<TerminalTypeConfig>>(GetTerminalConfigTxt(typeConfigPath));
                 if (TypeItems != null && TypeItems.Count() > 0)
                 {
                     foreach (var item in TypeItems)
@@ -450,7 +450,7 @@ namespace Scheduler
                     }
                 }
 
-                List<TerminalNameConfig> NameItems = JsonUtils.FromJSON<List<TerminalNameConfig>>(GetTerminalConfigTxt(filePath2));
+                List<TerminalNameConfig> NameItems = JsonUtils.FromJSON<List<TerminalNameConfig>>(GetTerminalConfigTxt(nameConfigPath));
                 if (NameItems != null && NameItems.Count() > 0)
                 {
                     foreach (var item in NameItems)
@@ -469,7 +469,7 @@ namespace Scheduler
                     }
                 }
 
-                List<TerminalConfigValue> Items = JsonUtils.FromJSON<List<TerminalConfigValue>>(GetTerminalConfigTxt(filePath3));
+                List<TerminalConfigValue> Items = JsonUtils.FromJSON<List<TerminalConfigValue>>(GetTerminalConfigTxt(commonConfigPath));
                 if (Items != null && Items.Count() > 0)
                 {
                     foreach (var item in Items)
