@@ -63,7 +63,7 @@ namespace Scheduler.Service
                 ConfigManager.Set("TcpListenPort", intPort.ToString());
 
             tcp = new TcpScheduler(ConfigManager.Read("ServerIP"), intPort);
-            Console.WriteLine(string.Format("监听端口{0}", intPort));
+            Console.WriteLine("监听端口{0}", intPort);
             tcp.OnDataReceived += (DataPack dp) => noProcessDPs.Enqueue(dp);
             tcp.OnTcpConnected += (IPEndPoint ip) => Connected(ip);
             tcp.OnTcpDisconnected += (IPEndPoint ip) => Disconnect(TerminalsHb.Find(a => a.Ip == ip));

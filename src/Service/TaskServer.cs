@@ -61,7 +61,7 @@ namespace Scheduler.Service
                         // Compares references, so a machine is only added again if TerminalManager
                         // returns a different object for it.
                         lock (IdleTerminals)
-                        if (IdleTerminals.Where(a => a == tItem).ToList().Count() == 0)
+                        if (IdleTerminals.Where(a => a == tItem).Count() == 0)
                             IdleTerminals.Add(tItem);
                     }
                     else
@@ -157,8 +157,7 @@ namespace Scheduler.Service
 
             if (!string.IsNullOrEmpty(request))
             {
-                MQParam result = JsonUtils.FromJSON<DataBridge.Model.TaskModel.TaskDataResponse>(request)?.data;
-                return result;
+                return JsonUtils.FromJSON<TaskDataResponse>(request)?.data;
             }
             return new MQParam();
         }

@@ -43,15 +43,13 @@ namespace Scheduler.Service
         {
         }
 
-        public TerminalItem GetTerminalItem(string Id) => GetTerminalItem1(Id);
-        TerminalItem GetTerminalItem1(string Id)
+        public TerminalItem GetTerminalItem(string Id)
         {
             foreach(TerminalItem item in Terminals)
             {
                 Console.WriteLine("终端信息{0},{1}",item.Id,item.Ip);
             }
-            TerminalItem tItem = Terminals.Find(t => t.Id == Id);
-            return tItem;
+            return Terminals.Find(t => t.Id == Id);
         }
 
         public void RunSpy(string iTerminal, string spyKey)  //启动采集器
